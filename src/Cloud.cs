@@ -81,7 +81,7 @@ namespace CafeManager.Client
                 using (var r = new StreamReader(res.GetResponseStream()))
                 {
                     var text = r.ReadToEnd();
-                    return text == "" ? null : Json.DeserializeObject(text);
+                    return text == "" || text == "null" ? null : Json.DeserializeObject(text);
                 }
             }
             catch (WebException e) when (e.Response is HttpWebResponse)
