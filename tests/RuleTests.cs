@@ -46,7 +46,7 @@ namespace CafeManager.Client.Tests
         [Fact]
         public void Load_gives_null_for_a_missing_or_foreign_file_and_the_saved_settings_otherwise()
         {
-            var file = Path.Combine(Config.Dir, "client.dat");
+            var file = Path.Combine(Directory.CreateDirectory(Config.Dir).FullName, "client.dat");
             File.Delete(file);
             Assert.Null(Config.Load());
             File.WriteAllText(file, "not protected here");
