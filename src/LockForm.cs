@@ -81,7 +81,8 @@ namespace CafeManager.Client
             Show(); Activate();
         }
 
-        public void KeepOnTop() { TopMost = true; BringToFront(); }
+        /// <summary>Raises the screen, and then the open dialogs, which Windows keeps above it by itself and Mono does not.</summary>
+        public void KeepOnTop() { TopMost = true; BringToFront(); foreach (Form f in Application.OpenForms) if (f != this && f.Visible) f.BringToFront(); }
 
         public void Tick() { lblClock.Text = DateTime.Now.ToString("hh:mm:ss tt"); }
 

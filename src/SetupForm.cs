@@ -29,7 +29,7 @@ namespace CafeManager.Client
             boxEmail = UI.Box(376); boxEmail.Location = new Point(24, 40); boxEmail.Text = c == null ? "" : c.Login;
             Label l2 = UI.Lbl("Password", UI.T(10), UI.Muted); l2.Location = new Point(24, 86);
             boxPwd = UI.Box(376, true); boxPwd.Location = new Point(24, 110);
-            Label l3 = UI.Lbl("ఈ PC పేరు / PC name", UI.T(10), UI.Muted); l3.Location = new Point(24, 156);
+            Label l3 = UI.Lbl("ఈ PC పేరు / PC name", UI.T(10), UI.Muted); l3.Location = new Point(24, 150);
             boxPc = UI.Box(376); boxPc.Location = new Point(24, 180); boxPc.Text = c == null ? "" : c.PcName;
             Button ok = UI.Btn("Save", UI.Accent, Color.White, 180, 46); ok.Location = new Point(24, 250);
             Button no = UI.Btn("Cancel", Color.FromArgb(30, 41, 59), UI.Text, 180, 46); no.Location = new Point(220, 250); no.DialogResult = DialogResult.Cancel;
