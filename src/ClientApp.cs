@@ -374,21 +374,26 @@ namespace CafeManager.Client
             ThreadPool.QueueUserWorkItem(_ => FlushPending());
         }
 
+        readonly object flushLock = new object();
         void FlushPending()
         {
-            lock (pending)
+            // One flush at a time; pending is locked only around its reads and changes, never
+            // over a Post, so Queue on the UI thread does not wait for the network.
+            lock (flushLock)
             {
-                while (pending.Count > 0)
+                while (true)
                 {
                     // Works on a copy, so removing "_path" leaves the stored record intact if Post
                     // fails.
-                    var rec = new Dictionary<string, object>(pending[0]);
+                    Dictionary<string, object> rec;
+                    lock (pending) { if (pending.Count == 0) return; rec = new Dictionary<string, object>(pending[0]); }
                     string path = rec["_path"].ToString();
                     rec.Remove("_path");
                     // The first failure stops the flush with the record still at the head, keeping
                     // order; the rest waits for the next Queue or heartbeat.
-                    try { cloud.Post("shops/" + cfg.Uid + "/" + path, rec); pending.RemoveAt(0); SavePending(); }
+                    try { cloud.Post("shops/" + cfg.Uid + "/" + path, rec); }
                     catch { return; }
+                    lock (pending) { pending.RemoveAt(0); SavePending(); }
                 }
             }
         }
@@ -557,6 +562,9 @@ namespace CafeManager.Client
 
         void Poll(object _)
         {
+            // A poll that outlasts the period leaves the next one out, so one poll at a time
+            // changes jobs.
+            if (!Monitor.TryEnter(jobs)) return;
             try
             {
                 var seen = new HashSet<string>();
@@ -584,6 +592,7 @@ namespace CafeManager.Client
                 }
             }
             catch { }
+            finally { Monitor.Exit(jobs); }
         }
     }
 

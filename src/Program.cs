@@ -20,7 +20,13 @@ namespace CafeManager.Client
             // created is false when a mutex of this name already exists, meaning another instance
             // holds it.
             var mutex = new System.Threading.Mutex(true, "EVVIRIOCafeManagerClient_SingleInstance", out created);
-            if (!created) return;                       // already running
+            if (!created)
+            {
+                // Already running, unless this is the "/setup" start from the setup button, whose
+                // instance exits right after starting it: wait for that one to let go of the mutex.
+                try { if (!args.Contains("/setup") || !mutex.WaitOne(30000)) return; }
+                catch (System.Threading.AbandonedMutexException) { }   // it exited holding the mutex, which is now ours
+            }
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

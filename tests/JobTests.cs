@@ -5,8 +5,12 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -188,6 +192,29 @@ namespace CafeManager.Client.Tests
             Shop.Until(() => shop.Records("prints", "ob").Count == 2, 40);
             Assert.Equal(new[] { "first", "second" }, shop.Records("prints", "ob").Select(r => r["doc"]));
             Shop.Until(() => File.ReadAllText(Config.QueuePath) == "[]");
+        }
+
+        [Fact]
+        public void Outbox_takes_a_record_while_a_post_hangs()
+        {
+            var app = new ClientApp(shop.Settings("slow"));
+            Shop.Until(() => shop.State("slow") == "free");
+            shop.Stop();
+            var silent = new TcpListener(IPAddress.Loopback, new Uri(ConfigurationManager.AppSettings["db"]).Port);
+            silent.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            silent.Start();
+            try
+            {
+                Shop.Call(app, "OnPrint", "first", 1);
+                Thread.Sleep(1000);
+                var watch = Stopwatch.StartNew();
+                Shop.Call(app, "OnPrint", "second", 1);
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+            }
+            finally { silent.Stop(); shop.Start(); }
+            Shop.Call(app, "FlushPending");
+            Shop.Call(app, "ExitApp");
+            Assert.Equal(new[] { "first", "second" }, shop.Records("prints", "slow").Select(r => r["doc"]));
         }
 
         /// <summary>A print job that the spooler stand-in lists for a few polls and then finishes.</summary>
