@@ -214,6 +214,7 @@ namespace CafeManager.Client.Tests
             finally { silent.Stop(); shop.Start(); }
             Shop.Call(app, "FlushPending");
             Shop.Call(app, "ExitApp");
+            Shop.Until(() => shop.Records("prints", "slow").Count == 2);   // also runs the app's queued UI work, which saves its settings
             Assert.Equal(new[] { "first", "second" }, shop.Records("prints", "slow").Select(r => r["doc"]));
         }
 
