@@ -55,7 +55,7 @@ namespace CafeManager.Client.Tests
             try
             {
                 var lockF = (LockForm)Shop.Field(app, "lockF");
-                Shop.Until(() => shop.State("lock") == "free");
+                shop.Beat("lock");
                 ((TextBox)Shop.Field(lockF, "boxName")).Text = "Asha";
                 ((TextBox)Shop.Field(lockF, "boxMobile")).Text = "99";
                 Shop.Click(lockF, "Request time");
@@ -79,7 +79,7 @@ namespace CafeManager.Client.Tests
             var t = Shop.Answer();
             try
             {
-                Shop.Until(() => shop.State("end") == "free");
+                shop.Beat("end");
                 shop.Cmd("end", "a1", "NOTICE", "text", "Tea is ready");
                 Shop.Until(() => Application.OpenForms.OfType<NoticeForm>().Any());
                 shop.Cmd("end", "a2", "START", "min", 30, "cust", "Ravi");
@@ -101,7 +101,7 @@ namespace CafeManager.Client.Tests
             var pc = shop.Doc("shops/shop1/pcs/hb");
             Assert.Equal("hb", pc["name"]);
             Assert.True(Cloud.ToLong(pc["seen"]) > 0);
-            Shop.Until(() => Cloud.Str(shop.Doc("registry/shop1/pcs/hb"), "n") == "hb");
+            shop.Beat("hb");
             using (var rk = Registry.CurrentUser.OpenSubKey(run))
                 Assert.EndsWith("CafeManager.Client.exe\"", (string)rk.GetValue("EVVIRIOCafeManagerClient"));
         }
@@ -198,7 +198,7 @@ namespace CafeManager.Client.Tests
         public void Outbox_takes_a_record_while_a_post_hangs()
         {
             var app = new ClientApp(shop.Settings("slow"));
-            Shop.Until(() => shop.State("slow") == "free");
+            shop.Beat("slow");
             shop.Stop();
             var silent = new TcpListener(IPAddress.Loopback, new Uri(ConfigurationManager.AppSettings["db"]).Port);
             silent.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);

@@ -87,6 +87,12 @@ namespace CafeManager.Client.Tests
         public Dictionary<string, object> Doc(string path) { return Counter.Get(path) as Dictionary<string, object>; }
         public string State(string pcId) { return Cloud.Str(Doc("shops/" + Uid + "/pcs/" + pcId), "state"); }
 
+        /// <summary>
+        /// Waits for pcId's first heartbeat. Its settings save is queued on the UI thread before it,
+        /// so an in-process client saves in its own test's next wait and not in a later test's.
+        /// </summary>
+        public void Beat(string pcId) { Until(() => Cloud.Str(Doc("registry/" + Uid + "/pcs/" + pcId), "n") == pcId); }
+
         public void Cmd(string pcId, string key, string c, params object[] kv)
         {
             var d = new Dictionary<string, object> { {"c",c}, {"at",Cloud.ServerTime} };
