@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -200,7 +199,7 @@ namespace CafeManager.Client.Tests
             var app = new ClientApp(shop.Settings("slow"));
             shop.Beat("slow");
             shop.Stop();
-            var silent = new TcpListener(IPAddress.Loopback, new Uri(ConfigurationManager.AppSettings["db"]).Port);
+            var silent = new TcpListener(IPAddress.Loopback, Shop.Port);
             silent.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             silent.Start();
             try

@@ -24,6 +24,7 @@ namespace CafeManager.Client.Tests
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         public const string Uid = "shop1", Email = "owner@shop.test", Password = "secret1", Pin = "123456";
+        public static readonly int Port = new Uri(ConfigurationManager.AppSettings["db"]).Port;
         public readonly string PrintDir = Path.Combine(Path.GetTempPath(), "cafe-prints"), ShutdownLog = Path.GetTempFileName();
         internal Cloud Counter;
         Process service;
@@ -38,8 +39,7 @@ namespace CafeManager.Client.Tests
 
         public void Start()
         {
-            int port = new Uri(ConfigurationManager.AppSettings["db"]).Port;
-            service = Process.Start(new ProcessStartInfo("python3", $"\"{Root}/stubs/cloud.py\" --port {port} --ttl 3 {Email}:{Password}:{Uid} other@shop.test:pw2:shop2") { UseShellExecute = false });
+            service = Process.Start(new ProcessStartInfo("python3", $"\"{Root}/stubs/cloud.py\" --port {Port} --ttl 3 {Email}:{Password}:{Uid} other@shop.test:pw2:shop2") { UseShellExecute = false });
             for (int i = 0; ; i++)
                 try { Counter = new Cloud(Uid, Cloud.Str(Cloud.SignIn(Email, Password), "refreshToken")); break; }
                 catch when (i < 50) { Thread.Sleep(200); }
